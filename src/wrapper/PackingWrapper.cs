@@ -17,6 +17,11 @@ public class PackingWrapper : IDisposable
 {
     unsafe PackingCommander* m_commander = null;
 
+    public unsafe PackingWrapper()
+    {
+        m_commander = (PackingCommander*)Module1.@new(24u);
+    }
+
     private unsafe void ReleaseCommander()
     {
         PackingCommander* commander = m_commander;
