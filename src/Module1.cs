@@ -239,7 +239,7 @@ internal static unsafe class Module1
 
     public static bool pi(void* destBuffer, int* destLen, void* sourceBuffer, int sourceLen) => Try(() => Fit(Decompress(new UnmanagedMemoryStream((byte*)sourceBuffer, sourceLen), false), destBuffer, destLen));
 
-    public static bool ph(void* destBuffer, int* destLen, void* sourceBuffer, int sourceLen) => BrotliEncoder.TryCompress(new ReadOnlySpan<byte>(sourceBuffer, sourceLen), new Span<byte>(destBuffer, *destLen), out *destLen, compressLevel, 22);
+    public static bool ph(void* destBuffer, int* destLen, void* sourceBuffer, int sourceLen) => Try(() => BrotliEncoder.TryCompress(new ReadOnlySpan<byte>(sourceBuffer, sourceLen), new Span<byte>(destBuffer, *destLen), out *destLen, compressLevel, 22));
 
     public static bool pg(void* destBuffer, int* destLen, void* sourceBuffer, int sourceLen) => BrotliDecoder.TryDecompress(new ReadOnlySpan<byte>(sourceBuffer, sourceLen), new Span<byte>(destBuffer, *destLen), out *destLen);
 
