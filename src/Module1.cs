@@ -1,4 +1,3 @@
-global using ReadType = PackingLibrary.ReadTypeInDll;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -6,11 +5,12 @@ using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using ModuleSupport;
+using PackingLibrary;
 
 [StructLayout(LayoutKind.Sequential, Size = 24)]
 struct PackingCommander
 {
-    public ReadType ReadType;
+    public ReadTypeInDll ReadType;
     public bool IsAesUsed;
     public nint Pack;
 }
@@ -94,7 +94,7 @@ internal static unsafe class Module1
 
     public static void pw(PackingCommander* commander, bool isAesUsed) => commander->IsAesUsed = isAesUsed;
 
-    public static void pv(PackingCommander* commander, ReadType readType) => commander->ReadType = readType;
+    public static void pv(PackingCommander* commander, ReadTypeInDll readType) => commander->ReadType = readType;
 
     public static bool ps(PackingCommander* commander)
     {

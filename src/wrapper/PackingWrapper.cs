@@ -24,11 +24,10 @@ public class PackingWrapper : IDisposable
 
     private unsafe void ReleaseCommander()
     {
-        PackingCommander* commander = m_commander;
-        if (commander != null)
+        if (m_commander != null)
         {
-            Module1.qc(commander);
-            Module1.@delete((void*)commander, 24u);
+            Module1.qc(m_commander);
+            Module1.@delete(m_commander, 24u);
             m_commander = null;
         }
     }
@@ -55,7 +54,7 @@ public class PackingWrapper : IDisposable
 
     public unsafe void SetReadType(ReadTypeInDll readType)
     {
-        Module1.pv(m_commander, (ReadType)readType);
+        Module1.pv(m_commander, readType);
     }
 
     public unsafe void FreeNameBuffer(void* nameBuffer)
